@@ -139,9 +139,10 @@ public partial class MainWindow : Window
 }
 
 /// <summary>
-/// Fraction defaults to 0, which ShowProgress shows as an indeterminate bar while work is running.
+/// A Fraction of 0 is shown by ShowProgress as an indeterminate bar while work is running. Detail
+/// defaults to empty, so each report clears the detail of an earlier one.
 /// </summary>
-internal sealed record PatchProgress(string Status, string Detail, double Fraction = 0);
+internal sealed record PatchProgress(double Fraction, string Status, string Detail = "");
 
 public sealed class OrionSky : FrameworkElement
 {

@@ -11,8 +11,8 @@ using System.Text.Json;
 
 namespace Orion2Launcher;
 
-internal sealed record PatchEntry(string Path, string Hash, long Size)
+internal sealed record PatchEntry(string RelativePath, string Sha256, long Size)
 {
-    internal string FileName => System.IO.Path.GetFileName(Path);
-    internal string AssetName => Path.Replace('\\', '_');
+    internal string FileName => System.IO.Path.GetFileName(RelativePath);
+    internal string AssetName => RelativePath.Replace('\\', '_');
 }
