@@ -4,7 +4,8 @@
  * file to find those that are missing or differ, and sums their sizes as the progress total. Each
  * such file is streamed into a .part file and hashed as it arrives. A matching download replaces
  * the file and removes its .bak copy. A failed one is retried once when an older copy exists,
- * after which the backup is restored or the bad file is deleted.
+ * after which the backup is restored or the bad file is deleted, and the update fails once the
+ * other files are done.
  */
 using System.IO;
 using System.Net.Http;
@@ -39,7 +40,8 @@ sealed class PatchService(HttpClient http, string publicKey)
             // Each line must be path|hash|size: one of the two fixed names or a single file
             // directly under pack matching the pattern, 64 hex digits, and a positive size in
             // plain digits. NumberStyles.None rejects signs, spaces and separators, and a repeated
-            // path compared without case fails the whole manifest.
+            // path compared without case fails the whole manifest. The hash is kept in uppercase,
+            // as FileHashAsync and the download check produce it.
             var item = line.Split('|');
             if (item.Length != 3 || (item[0] != "Play-Now.exe" && item[0] != "locale.cfg"
                 && !Regex.IsMatch(item[0], @"\Apack\\[a-zA-Z0-9][a-zA-Z0-9_-]*\.eridanus2\z"))
@@ -47,7 +49,7 @@ sealed class PatchService(HttpClient http, string publicKey)
                 || !long.TryParse(item[2], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var size)
                 || size <= 0 || !seen.Add(item[0]))
                 throw new InvalidDataException("Manifestul conține o intrare incompatibilă cu Eridanus.");
-            entries.Add(new(item[0], item[1], size));
+            entries.Add(new(item[0], item[1].ToUpperInvariant(), size));
         }
         // An empty manifest is rejected rather than treated as nothing to update.
         if (entries.Count == 0) throw new InvalidDataException("Manifestul Eridanus este gol.");
@@ -74,6 +76,7 @@ sealed class PatchService(HttpClient http, string publicKey)
             missing.Add(entry); total += entry.Size;
         }
         long done = 0;
+        var corrupt = new List<string>();
         foreach (var entry in missing)
         {
             // Holds the progress before this file, so a failed attempt can roll the counter back.
@@ -123,11 +126,14 @@ sealed class PatchService(HttpClient http, string publicKey)
                 {
                     if (File.Exists(backup)) { File.Move(backup, path, true); progress.Report(new(prior / (double)Math.Max(total, 1), $"Fișier păstrat: {entry.RelativePath}. Hash invalid.")); }
                     else if (File.Exists(path)) { File.Delete(path); progress.Report(new(prior / (double)Math.Max(total, 1), $"Fișier corupt eliminat: {entry.RelativePath}")); }
+                    corrupt.Add(entry.RelativePath);
                     break;
                 }
             }
             if (File.Exists(temporary)) File.Delete(temporary);
         }
+        // The other files are still updated, but a file that stayed corrupt fails the check.
+        if (corrupt.Count > 0) throw new InvalidDataException($"Fișiere corupte după descărcare: {string.Join(", ", corrupt)}.");
         // A total of zero means every file already matched.
         progress.Report(new(1, total == 0 ? "Client Eridanus2 verificat." : "Actualizare finalizată."));
     }
@@ -164,8 +170,10 @@ sealed class PatchService(HttpClient http, string publicKey)
     }
     private static void RejectLink(string path)
     {
-        // A missing path passes, since files that are still to be downloaded may not exist yet.
+        // A missing path or folder passes, since files that are still to be downloaded may not
+        // exist yet.
         try { if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("Folderul pack și fișierele actualizate trebuie să fie locale."); }
         catch (FileNotFoundException) { }
+        catch (DirectoryNotFoundException) { }
     }
 }
