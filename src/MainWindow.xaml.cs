@@ -3,6 +3,8 @@
  * present, then awaits VerifyAsync, unless --preview was passed. A non-null activeCheck marks a
  * running check, so the check button and a close request cancel it instead of starting another or
  * closing. Starting Play-Now.exe sets gameLaunched before Close, so the close goes through.
+ * VerifyAsync and OpenWebsite read launcher.json through ReadOptions; the manifest is checked
+ * against the PublicKey constant, whose private half only the update server holds.
  * WritePatchLog appends lines to patcher.log and rotates it past 2 MiB. OrionSky draws the
  * background from a fixed random seed, so every render is identical.
  */
@@ -33,6 +35,7 @@ public partial class MainWindow : Window
     /// One static client shared by every window instance.
     /// </summary>
     private static readonly HttpClient Http = new();
+    private const string PublicKey = "<RSAKeyValue><Modulus>xLGOOwRlAtCNLjasF9w6rtGe+y3yp3mvdQg23tcZU53gELnSXgZGpfgZdHd2h1+9mEC75VjKBO1+GOcyH+Q/knXfBwpIz6xOIw0aWOR78GjNGW2BUFCX2lB0/cQyM/rY0F8qK3ugIU97/LTVXUHMZnl0XyV0wiVmiPmeFowMaBcFUm9mfkPjvlpYPImqSnLDEWCWyZOosCqIDy4aj/XcMHoprDsu5jw96HVOIiAJucHYWIVLy76wT3nH24OSp5mq7GiwHE0E6rUN/ETCEiYRzZO8WAkOCe0oXX8Yv1Q3YxaETuNbkBjvfRUeQTrXGI9DNdD1iOwrX7YLJjaG6sIHMQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
     public MainWindow() => InitializeComponent();
 
@@ -60,6 +63,70 @@ public partial class MainWindow : Window
         Retry.IsEnabled = false;
         Status.Text = "Se oprește verificarea…";
         activeCheck.Cancel();
+    }
+
+    private async Task VerifyAsync()
+    {
+        // activeCheck is cleared in finally, before a requested close is repeated, so OnClosing
+        // lets that close through.
+        using var check = activeCheck = new CancellationTokenSource();
+        Retry.Content = "Oprește";
+        Play.IsEnabled = false;
+        Status.Text = "Se verifică clientul…";
+        Detail.Text = "";
+        ShowProgress(0, true);
+        try
+        {
+            var progress = new Progress<PatchProgress>(report =>
+            {
+                Status.Text = report.Status;
+                Detail.Text = report.Detail;
+                ShowProgress(report.Fraction, true);
+            });
+            await new PatchService(Http, PublicKey).UpdateAsync(root, new Uri(ReadOptions().ManifestUrl), progress, check.Token);
+            Play.IsEnabled = true;
+            ShowProgress(1, false);
+        }
+        catch (OperationCanceledException) when (check.IsCancellationRequested)
+        {
+            Status.Text = "Verificarea a fost oprită";
+            Detail.Text = "";
+            ShowProgress(0, false);
+        }
+        catch (Exception error)
+        {
+            // Every other failure ends here, so none escapes the async void handlers.
+            WritePatchLog(error.ToString());
+            Status.Text = "Verificarea clientului a eșuat";
+            Detail.Text = error.Message;
+            ShowProgress(0, false);
+        }
+        finally
+        {
+            activeCheck = null;
+            Retry.Content = "Verifică";
+            Retry.IsEnabled = true;
+        }
+        if (closing) Close();
+    }
+
+    private LauncherOptions ReadOptions() =>
+        JsonSerializer.Deserialize<LauncherOptions>(File.ReadAllText(Path.Combine(root, "launcher.json")))
+            ?? throw new InvalidDataException("launcher.json este gol.");
+
+    private void OpenWebsite(string fragment)
+    {
+        try
+        {
+            // The default browser is started through the shell, as OpenClientFile starts files.
+            Process.Start(new ProcessStartInfo(ReadOptions().SiteUrl + fragment) { UseShellExecute = true });
+        }
+        catch (Exception error)
+        {
+            // A missing launcher.json or browser is shown, never thrown out of the click handler.
+            Status.Text = "Site-ul nu a putut fi deschis";
+            Detail.Text = error.Message;
+        }
     }
 
     private void ShowProgress(double fraction, bool working)
@@ -135,7 +202,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed record LauncherOptions(string ManifestUrl);
+    private sealed record LauncherOptions(string ManifestUrl, string SiteUrl);
 }
 
 /// <summary>
