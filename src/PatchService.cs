@@ -89,7 +89,7 @@ sealed class PatchService(HttpClient http, string publicKey)
             // existing file gets a second attempt.
             if (File.Exists(path)) { RejectLink(path); File.Copy(path, backup, true); }
             var attempts = File.Exists(path) ? 2 : 1;
-            for (var retry = 0; retry < attempts; retry++)
+            for (var attempt = 0; attempt < attempts; attempt++)
             {
                 // The entry path, with forward slashes, resolves relative to the manifest URL, so
                 // files are fetched from beside the manifest.
@@ -98,11 +98,11 @@ sealed class PatchService(HttpClient http, string publicKey)
                 using var target = new FileStream(temporary, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write });
                 using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 var buffer = new byte[1 << 20];
-                long current2;
-                while ((current2 = await source.ReadAsync(buffer, token)) > 0)
+                int read;
+                while ((read = await source.ReadAsync(buffer, token)) > 0)
                 {
-                    await target.WriteAsync(buffer.AsMemory(0, (int)current2), token);
-                    sha.AppendData(buffer.AsSpan(0, (int)current2)); done += current2;
+                    await target.WriteAsync(buffer.AsMemory(0, read), token);
+                    sha.AppendData(buffer.AsSpan(0, read)); done += read;
                     // Progress is bytes received over the missing total; Math.Max avoids dividing
                     // by zero.
                     progress.Report(new(done / (double)Math.Max(total, 1), $"Se verifică și se descarcă {entry.RelativePath}"));
@@ -122,7 +122,7 @@ sealed class PatchService(HttpClient http, string publicKey)
                 if (File.Exists(temporary)) File.Delete(temporary);
                 // On the last attempt the backup is restored if there is one; otherwise any file
                 // at the path is deleted.
-                if (retry + 1 == attempts)
+                if (attempt + 1 == attempts)
                 {
                     if (File.Exists(backup)) { File.Move(backup, path, true); progress.Report(new(prior / (double)Math.Max(total, 1), $"Fișier păstrat: {entry.RelativePath}. Hash invalid.")); }
                     else if (File.Exists(path)) { File.Delete(path); progress.Report(new(prior / (double)Math.Max(total, 1), $"Fișier corupt eliminat: {entry.RelativePath}")); }
